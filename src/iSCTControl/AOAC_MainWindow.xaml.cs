@@ -5,7 +5,7 @@ using System.Windows.Documents;
 using System.Globalization;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using ISCT;
+using iSCT;
 using Microsoft.Win32;
 using System.IO;
 

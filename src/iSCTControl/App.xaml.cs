@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Diagnostics;
 using System.Resources;
 using Microsoft.Win32;
+using iSCT;
 
 namespace ISCTControl
 {
@@ -14,6 +15,43 @@ namespace ISCTControl
 	public partial class App : System.Windows.Application
 	{
 		Mutex _instanceMutex = null;
+
+		// Read by Window1: the command line, the agent connection, DZ mode and the error notifier.
+		public static string[] _Args;
+		public static bool _agentConnected;
+		public static bool IsDZMode;
+		public static string DZReturnURI;
+		public static bool _flasherState;
+		public static bool _errorNotifying;
+		public static EventWaitHandle waitHandle;
+
+		/// <summary>
+		/// The text for an agent wake reason; a value the agent does not name gets the unknown text.
+		/// </summary>
+		public static string isctGetNameStringOfWakeReason(uint wakeReason)
+		{
+			switch((E_ISCT_WAKE_REASON)wakeReason) {
+				case E_ISCT_WAKE_REASON.E_ISCT_WAKE_USER:
+					return Current.FindResource("WakeReasonUser") as string;
+				case E_ISCT_WAKE_REASON.E_ISCT_WAKE_TIMER:
+					return Current.FindResource("WakeReasonTimer") as string;
+				case E_ISCT_WAKE_REASON.E_ISCT_WAKE_NETWORK:
+					return Current.FindResource("WakeReasonNetwork") as string;
+				default:
+					return Current.FindResource("WakeReasonUnknown") as string;
+			}
+		}
+
+		/// <summary>
+		/// The text for an agent error code: 1017 is a mail update that failed because the mail
+		/// client was not running; any other code is named by its number.
+		/// </summary>
+		public static string isctGetErrorStringByCode(uint errorCode)
+		{
+			if( 1017 == errorCode )
+				return Current.FindResource("MailClientNotRunningError") as string;
+			return String.Format(Current.FindResource("ErrorCodeFormat") as string, errorCode);
+		}
 
 		public static void SpoofLocale() {
 			using (RegistryKey rSubKey = Registry.CurrentUser.OpenSubKey(@"Software\Intel\Intel Smart Connect Technology\Always Updated")) {
@@ -56,6 +94,7 @@ namespace ISCTControl
 		}
 
 		protected override void OnStartup(StartupEventArgs e) { 
+			_Args = e.Args;
 			using (RegistryKey rSubKey = Registry.CurrentUser.OpenSubKey(@"Software\Intel\Intel Smart Connect Technology\Always Updated")) {
 				// Without the key, the wizard check is skipped entirely.
 				if (rSubKey != null) {

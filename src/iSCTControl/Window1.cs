@@ -8,6 +8,7 @@ using System.Threading;
 using System.Globalization;
 using System.Security.Permissions;
 using iSCT;
+using ISCTControl;
 using System.Windows.Controls; // for ComboboxItem
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -119,7 +120,7 @@ namespace iSCTControl
                 {
                     try
                     {
-                        System.Diagnostics.Process.Start(iSCTControl.App.DZReturnURI);
+                        System.Diagnostics.Process.Start(App.DZReturnURI);
 
                     }
                     catch { /* Do nothing */ }
