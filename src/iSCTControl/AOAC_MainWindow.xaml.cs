@@ -131,8 +131,8 @@ namespace ISCTControl {
 					comboBox1.SelectedIndex = (int)(nDusk / 60);
 					// On success change the text on button
 					button4.Content = (nISCTState == 0) ? EnableButtonTop : DisableButtonTop;
-					// Integer division happens before the cast, so 150 becomes 2, not 2.5.
-					slider1.Value = (double)(nSleepDuration/60);
+					// The agent's seconds are shown as minutes, so 150 becomes 2.5.
+					slider1.Value = (double)(nSleepDuration/60.0);
 		
 					if(0 == nISCTState) {
 						// Report to the GUI that ISCT is disabled.
@@ -226,15 +226,15 @@ namespace ISCTControl {
 		private void slider1_worker(double thumbValue) {
 			if(this.pastInitialization) {
 				try {
-					// The slider value is scaled by 60 and truncated, so 2.5 gives 150. Reading
+					// The slider value is scaled by 60 and rounded, so 2.5 gives 150. Reading
 					// the value back makes the slider show what the agent kept.
-					nSleepDuration = (uint)(60 * thumbValue);
+					nSleepDuration = (uint)Math.Round(60 * thumbValue);
 					//In case we get a valid answer from the server let's have it reset our current slider values 
 					AgentConnect.isctSetDaytimeSleepDuration(nSleepDuration);
 
 					nSleepDuration = AgentConnect.isctGetDaytimeSleepDuration();
 
-					slider1.Value = nSleepDuration/60;
+					slider1.Value = nSleepDuration/60.0;
 
 					if(this.label8 != null)
 						label8.Text = this.FindResource("WillUpdateMessagePart1").ToString() + ' ' + slider1.Value.ToString() + localeSpace + this.FindResource("WillUpdateMessagePart2").ToString();

@@ -388,8 +388,8 @@ namespace iSCTControl
 
                 // This runs before pastInitialization is set, so the ValueChanged handler reaches
                 // slider1_worker but writes nothing to the agent. The slider shows the agent value
-                // divided by 60 with integer division, so 930 shows as 15.
-                slider1.Value = (nSleepDuration / 60);
+                // divided by 60, so 930 shows as 15.5.
+                slider1.Value = (nSleepDuration / 60.0);
 
                 enableISCTCheckBox.IsChecked = (nISCTState == 1);
                 enableRemoteWakeCheckBox.IsChecked = (nRemoteWake == 1);
@@ -827,17 +827,17 @@ namespace iSCTControl
             {
                 try
                 {
-                    // The slider value times 60 is stored, truncated to uint: 12.5 gives 750,
-                    // which reads back as 12. A negative or oversized value throws
+                    // The slider value times 60 is stored, rounded to uint: 12.5 gives 750,
+                    // which reads back as 12.5. A negative or oversized value throws
                     // OverflowException, which is only logged to the console, and the agent is
                     // left unchanged.
-                    nSleepDuration = checked((uint)(60 * thumbValue));
+                    nSleepDuration = checked((uint)Math.Round(60 * thumbValue));
                     AgentConnect.isctSetDaytimeSleepDuration(nSleepDuration);
                     // The value is read back so the slider shows what the agent accepted. Setting
                     // an equal Value raises no ValueChanged. A different value raises it once
                     // more, which writes again unless a drag is still flagged.
                     nSleepDuration = AgentConnect.isctGetDaytimeSleepDuration();
-                    slider1.Value = (nSleepDuration / 60);
+                    slider1.Value = (nSleepDuration / 60.0);
 
                     WillUpdateMessagePart1.Visibility = System.Windows.Visibility.Visible;
                     WillUpdateMessagePart1a.Visibility = System.Windows.Visibility.Visible;
