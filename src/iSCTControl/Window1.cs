@@ -985,8 +985,14 @@ namespace iSCTControl
 
         private void checkBox3_Clicked(object sender, RoutedEventArgs e)
         {
-            AgentConnect.isctSetBiosOrDiskPasswordState(1);
-            AgentConnect.isctSetBiosOrDiskPasswordState(0);
+            if (((CheckBox)sender).IsChecked == true)
+            {
+                AgentConnect.isctSetBiosOrDiskPasswordState(1);
+            }
+            else
+            {
+                AgentConnect.isctSetBiosOrDiskPasswordState(0);
+            }
         }
 
         private void Wizard_Click(object sender, RoutedEventArgs e)
