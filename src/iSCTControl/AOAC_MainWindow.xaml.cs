@@ -84,8 +84,9 @@ namespace ISCTControl {
 				// folder exists for the full tag, and "en" is the last fallback.
 				String[] substrings = path_check.Split('-');
 
-				if(String.Compare(cultureFolder, "ko-KO", StringComparison.OrdinalIgnoreCase) == 0) {
+				if(String.Compare(cultureFolder, "ko-KR", StringComparison.OrdinalIgnoreCase) == 0) {
 				    localeSpace = "";
+				    cultureFolder = substrings[0];
 				}
 				else if(String.Compare(cultureFolder, "zh-CN", StringComparison.OrdinalIgnoreCase) == 0) {
 				    cultureFolder = "zh-CN";
@@ -150,6 +151,7 @@ namespace ISCTControl {
 					// That is the end of the initialization.
 					pastInitialization = true;
 			} catch(Exception ex) {
+				MessageBox.Show("Error in Init " + ex.Message);
 				Console.WriteLine("Init Window_1: " + ex.Message);
 			}
 		}
@@ -257,16 +259,18 @@ namespace ISCTControl {
 					button4.Content = (nISCTState == 0) ? EnableButtonTop : DisableButtonTop;
 					// Goes through the worker so the value is written back to the agent and label8
 					// is refreshed.
-					this.slider1_worker(nSleepDuration/60);
+					this.slider1_worker(nSleepDuration/60.0);
 					comboBox1.SelectedIndex = (int)(nDusk / 60);
 					comboBox2.SelectedIndex = (int)(nDawn / 60);
 				} else {
 					button4.Content = this.FindResource("ServerUnreachableMessage") as string;
 				}
 			
-				bState = (nISCTState == 0) ? false: true;
+				bState = (nISCTState == 1);
 			}
 			ShowEnDisabled(bState);
+			if(0 != nReturn)
+				return;
 			
 			if(this.FlowDirection == FlowDirection.LeftToRight)
 				MessageBox.Show(this.FindResource("ResetToDefaultMessage") as string, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk, System.Windows.MessageBoxResult.None, System.Windows.MessageBoxOptions.None);
@@ -281,12 +285,12 @@ namespace ISCTControl {
 
 
 		private void Help_Click(object sender, RoutedEventArgs e) {
-			if(Directory.Exists(System.Windows.Forms.Application.StartupPath + cultureFolder)==false) {
+			if(Directory.Exists(System.Windows.Forms.Application.StartupPath + @"\" + cultureFolder)) {
 				System.Windows.Forms.Help.ShowHelp(null, System.Windows.Forms.Application.StartupPath + @"\" + cultureFolder + @"\iSCTHelp.chm");
 			}
 			else {
-					MessageBox.Show("Error Help Topics cannot be located at " + System.Windows.Forms.Application.StartupPath + cultureFolder, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk, System.Windows.MessageBoxResult.None, System.Windows.MessageBoxOptions.RightAlign | System.Windows.MessageBoxOptions.RtlReading);
-					System.Windows.Forms.Help.ShowHelp(null, System.Windows.Forms.Application.StartupPath + @"en\iSCTHelp.chm");
+					MessageBox.Show("Error Help Topics cannot be located at " + System.Windows.Forms.Application.StartupPath + @"\" + cultureFolder, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk, System.Windows.MessageBoxResult.None, System.Windows.MessageBoxOptions.RightAlign | System.Windows.MessageBoxOptions.RtlReading);
+					System.Windows.Forms.Help.ShowHelp(null, System.Windows.Forms.Application.StartupPath + @"\en\iSCTHelp.chm");
 			}
 		}
 

@@ -377,12 +377,12 @@ namespace iSCTControl
                     duskInitialized = false;
                     dawnInitialized = false;
                 }
-                duskInitialized = true;
-                dawnInitialized = true;
+                duskInitialized = false;
+                dawnInitialized = false;
 
-                // Both init flags are already true here, so these assignments run the
-                // SelectionChanged handlers and store the whole hour back to the agent. A dawn of
-                // 390 minutes selects index 6 and is written back as 360.
+                // Both init flags are false here, so the SelectionChanged raised by each of these
+                // assignments only sets its flag, and the agent keeps its minutes: a dawn of 390
+                // minutes selects index 6 and stays 390.
                 comboBox2.SelectedIndex = checked((int)(nDawn / 60));
                 comboBox1.SelectedIndex = checked((int)(nDusk / 60));
 
@@ -867,7 +867,7 @@ namespace iSCTControl
                     // This goes through slider1_worker, so the default duration is written back
                     // and the text refreshed. The combo assignments below likewise write dusk and
                     // dawn back through their handlers.
-                    slider1_worker(nSleepDuration / 60);
+                    slider1_worker(nSleepDuration / 60.0);
                     comboBox1.SelectedIndex = checked((int)(nDusk / 60));
                     comboBox2.SelectedIndex = checked((int)(nDawn / 60));
 
@@ -884,11 +884,15 @@ namespace iSCTControl
                         MessageBox.Show(this.FindResource("ServerUnreachablePopUp").ToString());
                     }
                 }
-                // Any nonzero state counts as enabled. If the restore failed, this stays false and
-                // the layout switches to disabled.
-                ISCTenabled = (nISCTState == 0) ? false : true;
+                // Only state 1 counts as enabled, so an unreachable agent leaves it false. If the
+                // restore failed, this stays false and the layout switches to disabled.
+                ISCTenabled = (nISCTState == 1);
             }
             ShowEnDisabled(ISCTenabled);
+            if (BIOSReturnCode != 0)
+            {
+                return;
+            }
             // The message box alignment follows the window's flow direction.
             if (this.FlowDirection == System.Windows.FlowDirection.LeftToRight)
             {
@@ -918,12 +922,12 @@ namespace iSCTControl
 
         private void Help_Click(object sender, RoutedEventArgs e)
         {
-            if (Directory.Exists(System.Windows.Forms.Application.StartupPath + cultureFolder) == false)
+            if (Directory.Exists(System.Windows.Forms.Application.StartupPath + "\\" + cultureFolder))
                 System.Windows.Forms.Help.ShowHelp(null, System.Windows.Forms.Application.StartupPath + "\\" + cultureFolder + "\\iSCTHelp.chm");
             else
             {
-                MessageBox.Show("Error Help Topics cannot be located at " + System.Windows.Forms.Application.StartupPath + cultureFolder, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk, System.Windows.MessageBoxResult.None, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
-                System.Windows.Forms.Help.ShowHelp(null, System.Windows.Forms.Application.StartupPath + "en\\iSCTHelp.chm");
+                MessageBox.Show("Error Help Topics cannot be located at " + System.Windows.Forms.Application.StartupPath + "\\" + cultureFolder, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk, System.Windows.MessageBoxResult.None, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+                System.Windows.Forms.Help.ShowHelp(null, System.Windows.Forms.Application.StartupPath + "\\en\\iSCTHelp.chm");
             }
         }
 
