@@ -79,10 +79,9 @@ namespace ISCTControl {
 				GetCurrentISCTSettings();
 
 				// Check to see if that language can be found.
-				String path_check = cultureFolder;
 				// The first part is the language alone, so "fr-CA" gives "fr". It is used when no
 				// folder exists for the full tag, and "en" is the last fallback.
-				String[] substrings = path_check.Split('-');
+				String[] substrings = cultureFolder.Split('-');
 
 				if(String.Compare(cultureFolder, "ko-KR", StringComparison.OrdinalIgnoreCase) == 0) {
 				    localeSpace = "";
@@ -133,7 +132,7 @@ namespace ISCTControl {
 					// On success change the text on button
 					button4.Content = (nISCTState == 0) ? EnableButtonTop : DisableButtonTop;
 					// The agent's seconds are shown as minutes, so 150 becomes 2.5.
-					slider1.Value = (double)(nSleepDuration/60.0);
+					slider1.Value = nSleepDuration/60.0;
 		
 					if(0 == nISCTState) {
 						// Report to the GUI that ISCT is disabled.

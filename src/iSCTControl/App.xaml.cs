@@ -112,8 +112,7 @@ namespace ISCTControl
 					if (wizard_complete != null) {
 					    // Any value other than "0" counts as complete. A missing or unreadable
 					    // value starts the wizard without a message.
-					    if(!wizard_complete.Equals("0")){;}
-					    else {
+					    if(wizard_complete.Equals("0")) {
 						if( (Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.Equals("ar", StringComparison.OrdinalIgnoreCase)) ||
 						    (Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.Equals("he", StringComparison.OrdinalIgnoreCase)) ) {
 							System.Windows.MessageBox.Show(this.FindResource("IncompleteWizardMessage") as string, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk, System.Windows.MessageBoxResult.None, System.Windows.MessageBoxOptions.RightAlign | System.Windows.MessageBoxOptions.RtlReading);

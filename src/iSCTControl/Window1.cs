@@ -283,8 +283,7 @@ namespace iSCTControl
                     App._agentConnected = false;
                 }
 
-                bool gotCurrentISCT = GetCurrentISCTSettings();
-                if (false == gotCurrentISCT)
+                if (!GetCurrentISCTSettings())
                 {
                     // Only the enable state is reset; with 0 the window opens in the disabled
                     // layout.
@@ -292,25 +291,25 @@ namespace iSCTControl
                 }
 
                 FeatureAvailability eFeatureAvail = AgentConnect.GetFeatureAvailability();
-                if ((0 != (int)((int)eFeatureAvail & (int)FeatureAvailability.E_ISCT_FEATURE_AVAILABLE_PW))) 
+                if (0 != (eFeatureAvail & FeatureAvailability.E_ISCT_FEATURE_AVAILABLE_PW))
                 {
                     availablePW = 1;
                 }
 
                 FeatureCapability eFeatureCapable = AgentConnect.GetFeatureCapability();
-                if ((0 != (int)((int)eFeatureCapable & (int)FeatureCapability.E_ISCT_FEATURE_CAPABLE_PW)))
+                if (0 != (eFeatureCapable & FeatureCapability.E_ISCT_FEATURE_CAPABLE_PW))
                 {
                     capablePW = 1;
                 }
 
                 eFeatureAvail = AgentConnect.GetFeatureAvailability();
-                if ((0 != (int)((int)eFeatureAvail & (int)FeatureAvailability.E_ISCT_FEATURE_AVAILABLE_RW)))
+                if (0 != (eFeatureAvail & FeatureAvailability.E_ISCT_FEATURE_AVAILABLE_RW))
                 {
                     availableRW = 1;
                 }
 
                 eFeatureCapable = AgentConnect.GetFeatureCapability();
-                if ((0 != (int)((int)eFeatureCapable & (int)FeatureCapability.E_ISCT_FEATURE_CAPABLE_RW)))
+                if (0 != (eFeatureCapable & FeatureCapability.E_ISCT_FEATURE_CAPABLE_RW))
                 {
                     capableRW = 1;
                 }
@@ -363,7 +362,7 @@ namespace iSCTControl
                 // writing to the agent.
                 comboBox1.Items.Clear();
                 comboBox2.Items.Clear();
-                for (int i = 0; i < 24; i = checked(i + 1))
+                for (int i = 0; i < 24; i++)
                 {
                     ComboBoxItem comboBoxItem = new ComboBoxItem();
                     // The fixed date only formats hour i in the culture's short time pattern, so
@@ -383,8 +382,8 @@ namespace iSCTControl
                 // Both init flags are false here, so the SelectionChanged raised by each of these
                 // assignments only sets its flag, and the agent keeps its minutes: a dawn of 390
                 // minutes selects index 6 and stays 390.
-                comboBox2.SelectedIndex = checked((int)(nDawn / 60));
-                comboBox1.SelectedIndex = checked((int)(nDusk / 60));
+                comboBox2.SelectedIndex = (int)(nDawn / 60);
+                comboBox1.SelectedIndex = (int)(nDusk / 60);
 
                 // This runs before pastInitialization is set, so the ValueChanged handler reaches
                 // slider1_worker but writes nothing to the agent. The slider shows the agent value
@@ -502,8 +501,6 @@ namespace iSCTControl
             _flasher.Interval = TimeSpan.FromMilliseconds(1000);
             _flasher.Tick += new EventHandler(delegate(object s, EventArgs a)
             {
-
-                var current = App._flasherState;
                 App._flasherState = !App._flasherState;
             });
 
@@ -860,16 +857,15 @@ namespace iSCTControl
             BIOSReturnCode = AgentConnect.isctRestoreDefaults();
             if (BIOSReturnCode == 0)
             {
-                bool gotCurrentISCT = GetCurrentISCTSettings();
-                if (true == gotCurrentISCT)
+                if (GetCurrentISCTSettings())
                 {
                     enableISCTCheckBox.IsChecked = (nISCTState == 1);
                     // This goes through slider1_worker, so the default duration is written back
                     // and the text refreshed. The combo assignments below likewise write dusk and
                     // dawn back through their handlers.
                     slider1_worker(nSleepDuration / 60.0);
-                    comboBox1.SelectedIndex = checked((int)(nDusk / 60));
-                    comboBox2.SelectedIndex = checked((int)(nDawn / 60));
+                    comboBox1.SelectedIndex = (int)(nDusk / 60);
+                    comboBox2.SelectedIndex = (int)(nDawn / 60);
 
                 }
                 else
