@@ -49,15 +49,15 @@ namespace ISCTControl {
 			nDawn = AgentConnect.isctGetDawnMinutes();
 			nDusk = AgentConnect.isctGetDuskMinutes();
 
-			// 0xFFFFFFFF from any getter means the call failed. The fields are set before these
+			// uint.MaxValue from any getter means the call failed. The fields are set before these
 			// checks, so they may hold that value even when this returns false.
-			if(0xFFFFFFFF == nISCTState)
+			if(uint.MaxValue == nISCTState)
 				return false;
-			if(0xFFFFFFFF == nSleepDuration)
+			if(uint.MaxValue == nSleepDuration)
 				return false;
-			if(0xFFFFFFFF == nDawn)
+			if(uint.MaxValue == nDawn)
 				return false;
-			if(0xFFFFFFFF == nDusk)
+			if(uint.MaxValue == nDusk)
 				return false;
 
 			return true;
@@ -175,7 +175,7 @@ namespace ISCTControl {
 				nISCTState = AgentConnect.isctGetEnableState();
 				uint nReturn = 0;
 
-				if(0xFFFFFFFF != nISCTState) {
+				if(uint.MaxValue != nISCTState) {
 					String buttonText = button4.Content.ToString();
 					if(buttonText.Equals(EnableButtonTop)) {
 						nReturn = AgentConnect.isctEnable();

@@ -511,7 +511,7 @@ namespace iSCTControl
             // With an infinite timeout, timedOut is never true; executeOnlyOnce means each signal
             // runs the callback once.
             ThreadPool.RegisterWaitForSingleObject(App.waitHandle,
-                new WaitOrTimerCallback(notifyUserErrorSignaled), null, -1, true);
+                new WaitOrTimerCallback(notifyUserErrorSignaled), null, Timeout.Infinite, true);
         }
 
         private void notifyUserErrorSignaled(Object state, bool timedOut)
@@ -545,7 +545,7 @@ namespace iSCTControl
                 }
 
                 // The wait was registered to run once, so it must be re-armed after each signal.
-                ThreadPool.RegisterWaitForSingleObject(App.waitHandle, new WaitOrTimerCallback(notifyUserErrorSignaled), null, -1, true);
+                ThreadPool.RegisterWaitForSingleObject(App.waitHandle, new WaitOrTimerCallback(notifyUserErrorSignaled), null, Timeout.Infinite, true);
             }
             else
             {
