@@ -57,18 +57,18 @@ namespace ISCTControl
 			using (RegistryKey rSubKey = Registry.CurrentUser.OpenSubKey(@"Software\Intel\Intel Smart Connect Technology\Always Updated")) {
 				if (rSubKey != null) {
 					//SPECIFY LOCALE
-					String locale_lcid = null;
+					String locale_name = null;
 					try {
 					    // A missing value makes GetValue return null and ToString throw, which is
 					    // treated as no locale.
-					    locale_lcid = rSubKey.GetValue("Locale").ToString();
+					    locale_name = rSubKey.GetValue("Locale").ToString();
 					} catch {
-					    locale_lcid = null;
+					    locale_name = null;
 					}
-					if (locale_lcid != null) {
+					if (locale_name != null) {
 					    CultureInfo customCulture = null;
 					    try {
-						customCulture = new CultureInfo(locale_lcid);
+						customCulture = new CultureInfo(locale_name);
 						System.Threading.Thread.CurrentThread.CurrentCulture = customCulture;
 						System.Threading.Thread.CurrentThread.CurrentUICulture = customCulture;
 					    } catch (Exception ex) {
@@ -138,10 +138,10 @@ namespace ISCTControl
 
 			// create a single instance app; the mutex name must be as unique as possible so that
 			// a duplicate mutex is not created by accident.
-			bool tryCreateNew;
+			bool createdNew;
 			// The Global\ prefix makes the name machine-wide, so a copy in any session is refused.
-			_instanceMutex = new Mutex(true, @"Global\iSCTsingleInstanceGUI", out tryCreateNew);
-			if( tryCreateNew != true ) {
+			_instanceMutex = new Mutex(true, @"Global\iSCTsingleInstanceGUI", out createdNew);
+			if( createdNew != true ) {
 				// Set to null so OnExit does not release a mutex this process does not own, which
 				// would throw.
 				_instanceMutex = null;
